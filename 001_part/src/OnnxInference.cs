@@ -138,7 +138,7 @@ public class OnnxInference
         else
         {
             newWidth = (int)Math.Round((double)width / height * imgWidth);
-            newHeight = imgWidth;
+            newHeight = imgHeight;
         }
 
         Cv2.Resize(im, im, new Size(newWidth, newHeight), 0, 0, InterpolationFlags.Linear);
@@ -167,7 +167,7 @@ public class OnnxInference
         int height = originalImg.Rows;
         int width = originalImg.Cols;
 
-        Mat pred1 = new Mat(pred.Cols, pred.Rows, MatType.CV_8UC3, new Scalar(0, 0, 0));
+        Mat pred1 = new Mat(pred.Rows, pred.Cols, MatType.CV_8UC3, new Scalar(0, 0, 0));
 
         for (int i = 0; i < pred1.Rows; i++)
         {
@@ -195,7 +195,7 @@ public class OnnxInference
         else
         {
             newWidth = (int)Math.Round((double)width / height * imgWidth);
-            newHeight = imgWidth;
+            newHeight = imgHeight;
         }
         Console.WriteLine($"temp:{newWidth},{newHeight}");
         Mat imgCropped = new Mat(newHeight, newWidth, MatType.CV_8UC3, new Scalar(0, 0, 0));
@@ -209,7 +209,7 @@ public class OnnxInference
             {
                 int srcX = xOffset + x;
                 int srcY = yOffset + y;
-                imgCropped.Set(y, x, pred.At<Vec3b>(srcY, srcX));
+                imgCropped.Set(y, x, pred1.At<Vec3b>(srcY, srcX));
             }
         }
         Console.WriteLine($"x:{xOffset},{yOffset}");
