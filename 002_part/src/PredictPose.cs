@@ -49,7 +49,7 @@ class PredictPose
         var session = new InferenceSession(onnx_path);
 
         using var writer = new StreamWriter(jsonOutputPath);
-        writer.WriteLine("bbox_id,keypoint_name,x,y");
+        writer.WriteLine("bbox_id,keypoint_name,x,y,score");
 
         int bboxId = 0;
 
