@@ -1,5 +1,4 @@
 using OpenCvSharp;
-using System;
 using System.IO;
 using System.Linq;
 using Xunit;
