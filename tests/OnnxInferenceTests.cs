@@ -55,4 +55,17 @@ public class OnnxInferenceTests
         Assert.Equal(0, mask.At<Vec3b>(300, 280).Item0);
         Assert.Equal(0, mask.At<Vec3b>(50, 120).Item0);
     }
+
+    [Fact]
+    public void InputSizeUnder500_RunsAndGivesTheMaskAtThePhotoSize()
+    {
+        using var work = new WorkFolder();
+        using var photo = new Mat(768, 1024, MatType.CV_8UC3, Background);
+        Cv2.Line(photo, new Point(512, 100), new Point(512, 668), Stem, 16);
+
+        using var mask = RunOn(work, photo, "--img_width=256", "--img_height=256");
+
+        Assert.Equal(new Size(1024, 768), mask.Size());
+        Assert.True(mask.At<Vec3b>(384, 512).Item0 >= 250);
+    }
 }

@@ -155,7 +155,7 @@ public class OnnxInference
         Cv2.GaussianBlur(imgResized, imgResized, new Size(5,5), 0 ,0 ,BorderTypes.Reflect101);
 
         imgResized.ConvertTo(imgResized, MatType.CV_32FC3, 1.0 / 255.0);
-        Console.WriteLine($"pixel={ imgResized.At<Vec3f>(500,500)}");
+        Console.WriteLine($"pixel={ imgResized.At<Vec3f>(Math.Min(500, imgResized.Rows - 1), Math.Min(500, imgResized.Cols - 1))}");
 
 
 

@@ -85,7 +85,7 @@ class PredictPose
 
 
             var container = new List<NamedOnnxValue> { NamedOnnxValue.CreateFromTensor(inputName, inputTensor) };
-            var results = session.Run(container);
+            using var results = session.Run(container);
             var heatmaps = results.First().AsEnumerable<float>().ToArray();
             var dims = results.First().AsTensor<float>().Dimensions;
             int numKpt = dims[1], outH = dims[2], outW = dims[3];
