@@ -56,7 +56,7 @@ public class OnnxInference
 
         // Pixels are stored interleaved (HWC) to match the {1, H, W, 3} tensor. For example, pixel
         // y=1, x=2 at width 1024 starts at (1024+2)*3 = 3078.
-        float[] inputData = new float[(int)imgProcessed.Width * (int)imgProcessed.Height * 3];
+        float[] inputData = new float[imgProcessed.Width * imgProcessed.Height * 3];
         for (int y = 0; y < imgProcessed.Height; y++)
         {
             for (int x = 0; x < imgProcessed.Width; x++)
@@ -167,14 +167,14 @@ public class OnnxInference
         int height = originalImg.Rows;
         int width = originalImg.Cols;
 
-        Mat pred1 = new Mat(pred.Rows, pred.Cols, MatType.CV_8UC3, new Scalar(0, 0, 0));
+        Mat predBgr = new Mat(pred.Rows, pred.Cols, MatType.CV_8UC3, new Scalar(0, 0, 0));
 
-        for (int i = 0; i < pred1.Rows; i++)
+        for (int i = 0; i < predBgr.Rows; i++)
         {
-            for (int j = 0; j < pred1.Cols; j++)
+            for (int j = 0; j < predBgr.Cols; j++)
             {
-                Byte pix = pred.At<byte>(i, j);
-                pred1.Set(i, j, new Vec3b((byte)(pix), (byte)(pix), (byte)(pix)));
+                byte pix = pred.At<byte>(i, j);
+                predBgr.Set(i, j, new Vec3b(pix, pix, pix));
             }
         }
         pred.ConvertTo(pred, MatType.CV_8UC3, 1, 0);
@@ -209,7 +209,7 @@ public class OnnxInference
             {
                 int srcX = xOffset + x;
                 int srcY = yOffset + y;
-                imgCropped.Set(y, x, pred1.At<Vec3b>(srcY, srcX));
+                imgCropped.Set(y, x, predBgr.At<Vec3b>(srcY, srcX));
             }
         }
         Console.WriteLine($"x:{xOffset},{yOffset}");
