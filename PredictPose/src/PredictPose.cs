@@ -19,7 +19,7 @@ class PredictPose
     {
         string image_path = "image.jpg";
         string json_path = "coco_demo.json";
-        string jsonOutputPath = "result.txt";
+        string txtOutputPath = "result.txt";
         string onnx_path = "tmp.onnx";
 
         // Flags
@@ -35,7 +35,7 @@ class PredictPose
             if (arg.StartsWith("--input_img")) image_path = arg.Split('=')[1];
             if (arg.StartsWith("--json_input")) json_path = arg.Split('=')[1];
             if (arg.StartsWith("--model_path")) onnx_path = arg.Split('=')[1];
-            if (arg.StartsWith("--output_txt")) jsonOutputPath = arg.Split('=')[1];
+            if (arg.StartsWith("--output_txt")) txtOutputPath = arg.Split('=')[1];
         }
 
         var image = Cv2.ImRead(image_path, ImreadModes.Color);
@@ -48,7 +48,7 @@ class PredictPose
 
         var session = new InferenceSession(onnx_path);
 
-        using var writer = new StreamWriter(jsonOutputPath);
+        using var writer = new StreamWriter(txtOutputPath);
         writer.WriteLine("bbox_id,keypoint_name,x,y,score");
 
         int bboxId = 0;
@@ -103,12 +103,12 @@ class PredictPose
 
             for (int i = 0; i < keypoints.Count; i++)
             {
-                var (x_orig, y_orig, score) = keypoints[i];
+                var (xCrop, yCrop, score) = keypoints[i];
                 // Forces a dot decimal separator regardless of the current culture, since commas
                 // separate the fields.
                 string strScore = score.ToString().Replace(",", ".");
 
-                var pt = AffineTransform(new Point2f(x_orig, y_orig), invTransArr);
+                var pt = AffineTransform(new Point2f(xCrop, yCrop), invTransArr);
                 int px = (int)Math.Round(pt.X);
                 int py = (int)Math.Round(pt.Y);
                 scaledKeypoints.Add(new Point(px, py));
@@ -128,9 +128,7 @@ class PredictPose
             {
                 var bboxTopLeft = new Point((int)Math.Round(x), (int)Math.Round(y));
                 var bboxBottomRight = new Point((int)Math.Round(x + w), (int)Math.Round(y + h));
-                Cv2.Rectangle(image, new Point(bboxTopLeft.X, bboxTopLeft.Y),
-                              new Point(bboxBottomRight.X, bboxBottomRight.Y),
-                              Scalar.Green, 2);
+                Cv2.Rectangle(image, bboxTopLeft, bboxBottomRight, Scalar.Green, 2);
             }
 
             // Draw skeleton lines
@@ -202,7 +200,6 @@ class PredictPose
     {
         int idx(int x, int y) => y * w + x;
 
-        float v = heatmap[idx(px, py)];
         float dx = 0f, dy = 0f;
 
         if (px > 0 && px < w - 1)
@@ -219,10 +216,7 @@ class PredictPose
             dy = 0.5f * (d - u);
         }
 
-        float xr = px + dx;
-        float yr = py + dy;
-
-        return (xr, yr);
+        return (px + dx, py + dy);
     }
 
     /// <summary>
@@ -235,20 +229,20 @@ class PredictPose
         // A 100x200 box is widened to 150x200, so scale is (0.825, 1.1) and 165 source pixels span
         // the 288-pixel input width.
         float scaleSize = scale.Width * 200f;
-        Point2f dstDir = new Point2f(0, -scaleSize * 0.5f);
-        Point2f srcDir = new Point2f(0, -outputSize.Width * 0.5f);
+        Point2f srcDir = new Point2f(0, -scaleSize * 0.5f);
+        Point2f dstDir = new Point2f(0, -outputSize.Width * 0.5f);
 
         Point2f[] srcPts = new Point2f[]
         {
             center,
-            center + dstDir,
-            new Point2f(center.X - dstDir.Y, center.Y + dstDir.X)
+            center + srcDir,
+            new Point2f(center.X - srcDir.Y, center.Y + srcDir.X)
         };
         Point2f[] dstPts = new Point2f[]
         {
             new Point2f(outputSize.Width / 2f, outputSize.Height / 2f),
-            new Point2f(outputSize.Width / 2f, outputSize.Height / 2f) + srcDir,
-            new Point2f(outputSize.Width / 2f - srcDir.Y, outputSize.Height / 2f + srcDir.X)
+            new Point2f(outputSize.Width / 2f, outputSize.Height / 2f) + dstDir,
+            new Point2f(outputSize.Width / 2f - dstDir.Y, outputSize.Height / 2f + dstDir.X)
         };
 
         return Cv2.GetAffineTransform(srcPts, dstPts);
@@ -309,8 +303,8 @@ class PredictPose
 
             // Converts heatmap cells to input pixels, e.g. a 72-wide heatmap gives a factor of 4.
             // The int cast truncates toward zero.
-            float x = rx * ((float)InputWidth / (float)w);
-            float y = ry * ((float)InputHeight / (float)h);
+            float x = rx * ((float)InputWidth / w);
+            float y = ry * ((float)InputHeight / h);
 
             preds.Add(((int)x, (int)y, maxVal));
         }
